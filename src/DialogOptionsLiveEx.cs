@@ -19,19 +19,26 @@ namespace LiveSyncForAutoCAD
 			// Shows the stored value exactly; setting the track bar below may replace it with the
 			// tick-rounded value.
 			this.SetFacetResLabel(this.options.MaxFacetRes);
-			// Inverse of GetFacetResMaxValue, rounded down to a tick of 10. For example, 0.55
-			// becomes 100 + 5 × 10 = 150.
-			if (this.options.MaxFacetRes <= 0.1)
+			SetFacetResMaxValue(this.MaxFacetRes, this.options.MaxFacetRes);
+		}
+
+		/// <summary>
+		/// Inverse of GetFacetResMaxValue, rounded down to a tick of 10. For example, 0.55
+		/// becomes 100 + 5 × 10 = 150.
+		/// </summary>
+		internal static void SetFacetResMaxValue(TrackBar trackBar, double maxFacetRes)
+		{
+			if (maxFacetRes <= 0.1)
 			{
-				this.MaxFacetRes.Value = (int)(this.options.MaxFacetRes / 0.01) * 10;
+				trackBar.Value = (int)(maxFacetRes / 0.01) * 10;
 				return;
 			}
-			if (this.options.MaxFacetRes <= 1.0)
+			if (maxFacetRes <= 1.0)
 			{
-				this.MaxFacetRes.Value = 100 + (int)(this.options.MaxFacetRes / 0.1) * 10;
+				trackBar.Value = 100 + (int)(maxFacetRes / 0.1) * 10;
 				return;
 			}
-			this.MaxFacetRes.Value = 200 + (int)this.options.MaxFacetRes * 10;
+			trackBar.Value = 200 + (int)maxFacetRes * 10;
 		}
 
 		private void buttonOK_Click(object sender, EventArgs e)
@@ -39,14 +46,14 @@ namespace LiveSyncForAutoCAD
 			this.options.CameraSyncOnStart = this.CameraSyncOnStart.Checked;
 			this.options.ColorAsMaterial = this.ColorAsMaterial.Checked;
 			this.options.UseUCS = this.UseUCS.Checked;
-			this.options.MaxFacetRes = this.GetFacetResMaxValue();
+			this.options.MaxFacetRes = GetFacetResMaxValue(this.MaxFacetRes);
 			this.options.UseUCS = this.UseUCS.Checked;
 			this.options.SaveToRegistry();
 		}
 
 		private void MaxFacetRes_ValueChange(object sender, EventArgs e)
 		{
-			this.SetFacetResLabel(this.GetFacetResMaxValue());
+			this.SetFacetResLabel(GetFacetResMaxValue(this.MaxFacetRes));
 		}
 
 		private void SetFacetResLabel(double value)
@@ -58,9 +65,9 @@ namespace LiveSyncForAutoCAD
 		/// Maps the 0–300 track bar to FACETRES in three decades: 0–99 gives 0.01–0.1, 100–199
 		/// gives 0.1–1, 200–299 gives 1–10. For example, 150 gives 0.1 × (1 + 9 × 0.5) = 0.55.
 		/// </summary>
-		private double GetFacetResMaxValue()
+		internal static double GetFacetResMaxValue(TrackBar trackBar)
 		{
-			double num = this.MaxFacetRes.Value;
+			double num = trackBar.Value;
 			double num2 = (num % 100.0) / 100.0;
 			double num3;
 			// 300 is handled separately because 300 % 100 is 0 and would otherwise yield 1.0

@@ -51,6 +51,88 @@ namespace LiveSyncForAutoCAD
 			xRefGeneralChipId.Clear();
 		}
 
+		/// <summary>
+		/// Starts from a clean state for one drawing: takes its built-in material ids, gathers the
+		/// texture folders and loads every material of the drawing but the built-in ones.
+		/// </summary>
+		public void Init(Document doc, LiveSyncDocument liveDoc, bool colorAsMaterial = true)
+		{
+			Clear();
+
+			document = doc;
+			pDatabase = doc.Database;
+			pCurrentDB = pDatabase;
+			liveDocument = liveDoc;
+			useColorAsMaterial = colorAsMaterial;
+
+			// Ids are hash codes of the ObjectIds, as everywhere in this class.
+			byLayerId = (ulong)pDatabase.ByLayerMaterial.GetHashCode();
+			byBlockId = (ulong)pDatabase.ByBlockMaterial.GetHashCode();
+			globalId = (ulong)pDatabase.GlobalMaterial.GetHashCode();
+
+			AddDocumentPath(doc);
+			CollectTexturesFolders();
+
+			using (Transaction transaction = pDatabase.TransactionManager.StartOpenCloseTransaction())
+			{
+				DBDictionary materials = transaction.GetObject(pDatabase.MaterialDictionaryId, OpenMode.ForRead) as DBDictionary;
+				foreach (DBDictionaryEntry entry in materials)
+				{
+					if (!IsBuiltIn((ulong)entry.Value.GetHashCode()))
+					{
+						LoadMaterial(transaction.GetObject(entry.Value, OpenMode.ForRead) as Material);
+					}
+				}
+			}
+
+			// Clear dropped the default material's surface; geometry that falls back to material 0
+			// needs it sent again.
+			affectedMaterials.Add(MATERIAL_DEFAULT_UID);
+		}
+
+		public void LoadMaterials(ICollection<ObjectId> materialIds)
+		{
+			using (Transaction transaction = pDatabase.TransactionManager.StartOpenCloseTransaction())
+			{
+				foreach (ObjectId materialId in materialIds)
+				{
+					LoadMaterial(transaction.GetObject(materialId, OpenMode.ForRead) as Material);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Remembers the database whose entities are being loaded. For an external reference, its
+		/// built-in ids join the xRef sets and its materials map onto the document's material of the
+		/// same name.
+		/// </summary>
+		public void SetCurrentDataBase(Database db)
+		{
+			if (db == pCurrentDB)
+				return;
+
+			pCurrentDB = db;
+			if (db == null || db == pDatabase)
+				return;
+
+			xRefByLayerId.Add((ulong)db.ByLayerMaterial.GetHashCode());
+			xRefByBlockId.Add((ulong)db.ByBlockMaterial.GetHashCode());
+			xRefGlobalId.Add((ulong)db.GlobalMaterial.GetHashCode());
+
+			using (Transaction transaction = db.TransactionManager.StartOpenCloseTransaction())
+			{
+				DBDictionary materials = transaction.GetObject(db.MaterialDictionaryId, OpenMode.ForRead) as DBDictionary;
+				foreach (DBDictionaryEntry entry in materials)
+				{
+					LorderoMaterial lorderoMaterial = GetMaterial(entry.Key);
+					if (lorderoMaterial != defaultMaterial)
+					{
+						xRefMaterialDictionary[(ulong)entry.Value.GetHashCode()] = lorderoMaterial.materialID;
+					}
+				}
+			}
+		}
+
 		public static string CleanPath(string name, bool useUnicode = true)
 		{
             string cleanText = "";

@@ -596,11 +596,13 @@ namespace LiveSyncForAutoCAD
     {
       UpdateCameraButton();
 
+      // Without a ribbon (not built yet, or a host that has none) there are no buttons to update.
+      if (buttonStart == null)
+        return;
+
       switch (uiState)
       {
         case LiveSyncState.Play:
-          // This method dereferences the other buttons without null checks, so it must only run
-          // after CreateRibbon has built them; only buttonCamera is guarded.
           buttonStop.IsEnabled = true;
           buttonSettings.IsEnabled = false;
           buttonExport.IsEnabled = false;
