@@ -37,6 +37,8 @@ namespace AutoCADStandIn
 			commandObjects.Clear();
 			AcAeUtilities.EditedBlock = "";
 			Overrule.Overruling = false;
+			dialogTimer?.Dispose();
+			dialogTimer = null;
 		}
 
 		/// <summary>Loads a plug-in: creates its IExtensionApplication, calls Initialize, registers every [CommandMethod].</summary>
