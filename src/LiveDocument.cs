@@ -383,6 +383,7 @@ public class LiveDocument
 
         materialManager.Init(doc, liveDocument, exporterOptions.ColorAsMaterial);
         geometryManager.Init(doc, liveDocument, exporterOptions.ColorAsMaterial, exporterOptions.MaxFacetRes, exporterOptions.UseUCS);
+        geometryManager.LoadUCS();
         StepMeter();
 
         geometryManager.ResetScene();
