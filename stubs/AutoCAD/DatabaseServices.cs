@@ -432,11 +432,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 			AddObject(blockTable);
 			AddObject(layerTable);
 			AddObject(materialDictionary);
-			blockTable.Add(new BlockTableRecord { Name = BlockTableRecord.ModelSpace });
-			Clayer = layerTable.Add(new LayerTableRecord { Name = "0" });
 			ByLayerMaterial = AddMaterial(new Material { Name = "ByLayer" });
 			ByBlockMaterial = AddMaterial(new Material { Name = "ByBlock" });
 			GlobalMaterial = AddMaterial(new Material { Name = "Global" });
+			blockTable.Add(new BlockTableRecord { Name = BlockTableRecord.ModelSpace });
+			Clayer = layerTable.Add(new LayerTableRecord { Name = "0", MaterialId = GlobalMaterial });
 		}
 
 		public event ObjectEventHandler ObjectAppended;

@@ -139,6 +139,7 @@ namespace AutoCADStandIn
 		{
 			BlockTableRecord space = AcAeUtilities.IsInBlockEditor() ? db.Blocks.Find(AcAeUtilities.GetBlockName()) : db.ModelSpaceRecord;
 			entity.LayerId = db.Clayer;
+			entity.MaterialId = db.ByLayerMaterial;
 			space.AppendEntity(entity);
 			Console.WriteLine(string.Format("{0} {1}", entity.GetType().Name, entity.ObjectId));
 		}
@@ -160,7 +161,7 @@ namespace AutoCADStandIn
 		{
 			if (option == "MAKE")
 			{
-				if (!db.Layers.Has(layerName)) db.Layers.Add(new LayerTableRecord { Name = layerName });
+				if (!db.Layers.Has(layerName)) db.Layers.Add(new LayerTableRecord { Name = layerName, MaterialId = db.GlobalMaterial });
 				db.Clayer = db.Layers[layerName];
 				Console.WriteLine("Current layer " + layerName);
 				return;
