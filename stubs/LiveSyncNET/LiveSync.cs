@@ -48,13 +48,12 @@ namespace LiveSyncNET
 			surface = null;
 		}
 
-		/// <summary>The viewer takes the surfaces as they are now: each is reported.</summary>
+		/// <summary>The viewer takes the surfaces as they are now: each is reported, in one write.</summary>
 		public void Sync()
 		{
 			lock (Surfaces)
 			{
-				LiveSync.Report("sync: {0} surfaces", Surfaces.Count);
-				foreach (LiveSyncSurface s in Surfaces) LiveSync.Report("  {0}", s);
+				LiveSync.Report("sync: {0} surfaces{1}", Surfaces.Count, string.Concat(Surfaces.Select(s => "\n[viewer]   " + s)));
 			}
 		}
 
