@@ -71,12 +71,16 @@ namespace LiveSyncForAutoCAD.Tests
 			Session.Clean();
 			string file = Path.Combine(Session.Folder, "dialog.dae");
 			File.Delete(file);
-			string output = Session.Run("plan.dwg", Scene.Concat(
+			string output = Session.Run("plan.dwg", Scene.Concat("UCS 0,0,1000",
 				"LIVESYNC", "exportui", "CHECK Export nodes off", "Export", "SET ComboBox1 " + file, "Save",
 				"LIVESYNC", "exportaui", "SET MaxFacetRes 250", "Export", "Cancel"));
 
 			Assert.Equal(8, Count(Load(file), "triangles", "count"));
 			Assert.Empty(Load(file).Descendants(C + "matrix"));
+			// "Use current UCS" (on when never set) exports in the UCS: 1 m lower, Y up.
+			float[] heights = Load(file).Descendants(C + "float_array").Where(a => ((string)a.Attribute("id")).StartsWith("positions"))
+				.SelectMany(a => ((string)a).Split(' ').Select(float.Parse).Where((v, i) => i % 3 == 1)).ToArray();
+			Assert.Equal((-1f, 0f), (heights.Min(), heights.Max()));
 			Assert.Equal(1, Session.Count(output, "Collada file has been saved"));
 			using (RegistryKey key = Registry.CurrentUser.OpenSubKey(OptionsGlobal.REG_KEY_NAME))
 				Assert.Equal(0, (int)key.GetValue("ExportNodes"));
