@@ -90,10 +90,7 @@ namespace LiveSyncNET
 					w.WriteStartElement("library_effects");
 					for (int i = 0; i < surfaces.Count; i++) WriteEffect(w, surfaces[i], i, images.ContainsKey(surfaces[i]));
 					w.WriteEndElement();
-				}
 
-				if (surfaces.Count != 0)
-				{
 					w.WriteStartElement("library_materials");
 					for (int i = 0; i < surfaces.Count; i++)
 					{
@@ -106,10 +103,7 @@ namespace LiveSyncNET
 						w.WriteEndElement();
 					}
 					w.WriteEndElement();
-				}
 
-				if (surfaces.Count != 0)
-				{
 					w.WriteStartElement("library_geometries");
 					for (int i = 0; i < surfaces.Count; i++)
 					{
@@ -123,6 +117,13 @@ namespace LiveSyncNET
 				w.WriteStartElement("visual_scene");
 				w.WriteAttributeString("id", "scene");
 				for (int i = 0; i < surfaces.Count; i++) WriteNode(w, surfaces[i], i);
+				if (surfaces.Count == 0 && !(settings.ExportNodes && settings.Nodes.Count != 0))
+				{
+					// A visual scene holds at least one node.
+					w.WriteStartElement("node");
+					w.WriteAttributeString("id", "empty");
+					w.WriteEndElement();
+				}
 				if (settings.ExportNodes)
 				{
 					for (int n = 0; n < settings.Nodes.Count; n++)
