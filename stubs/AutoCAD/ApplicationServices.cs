@@ -13,9 +13,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
 {
 	public class SystemVariableChangedEventArgs : EventArgs
 	{
-		public SystemVariableChangedEventArgs(string name, bool changed) { Name = name; Changed = changed; }
+		public SystemVariableChangedEventArgs(string name) { Name = name; }
 		public string Name { get; }
-		public bool Changed { get; }
 	}
 
 	public delegate void SystemVariableChangedEventHandler(object sender, SystemVariableChangedEventArgs e);
@@ -56,7 +55,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
 	{
 		internal readonly List<Document> Documents = new List<Document>();
 
-		public event DocumentCollectionEventHandler DocumentCreated;
 		public event DocumentCollectionEventHandler DocumentActivated;
 		public event DocumentCollectionEventHandler DocumentToBeDeactivated;
 		public event DocumentCollectionEventHandler DocumentBecameCurrent;
@@ -72,7 +70,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
 				? new Document("", string.Format("Drawing{0}.dwg", Documents.Count + 1))
 				: new Document(System.IO.Path.GetFullPath(path), System.IO.Path.GetFullPath(path));
 			Documents.Add(doc);
-			DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs(doc));
 			Activate(doc);
 			return doc;
 		}
@@ -102,7 +99,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 		{
 			Documents.Clear();
 			MdiActiveDocument = null;
-			DocumentCreated = DocumentActivated = DocumentToBeDeactivated = DocumentBecameCurrent = DocumentToBeDestroyed = null;
+			DocumentActivated = DocumentToBeDeactivated = DocumentBecameCurrent = DocumentToBeDestroyed = null;
 		}
 
 		public IEnumerator<Document> GetEnumerator() => Documents.ToList().GetEnumerator();
@@ -169,7 +166,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 				DocumentManager.MdiActiveDocument.Database.Facetres = Convert.ToDouble(value);
 			else
 				lock (variables) variables[name] = value;
-			SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name.ToUpperInvariant(), true));
+			SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name.ToUpperInvariant()));
 		}
 
 		internal static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
@@ -185,7 +182,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 				variables["UCSDETECT"] = (short)1;
 				variables["MODEMACRO"] = "";
 				variables["PERSPECTIVE"] = (short)0;
-				variables["WSCURRENT"] = "Drafting & Annotation";
 			}
 		}
 

@@ -47,8 +47,6 @@ namespace Autodesk.AutoCAD.Colors
 		/// <summary>0xRRGGBB: the colour itself, or the palette colour of an index.</summary>
 		public int TrueColor => rgb;
 		public bool IsForeground => ColorMethod == ColorMethod.Foreground || (ColorMethod == ColorMethod.ByAci && ColorIndex == 7);
-		public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
-		public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
 
 		/// <summary>RGB (0xRRGGBB) of an ACI index: 1-9 named colours, 10-249 hue wheel, 250-255 greys.</summary>
 		public static int LookUpRgb(byte index)
@@ -86,11 +84,8 @@ namespace Autodesk.AutoCAD.Colors
 	{
 		private Color(EntityColor entityColor) { EntityColor = entityColor; }
 		public EntityColor EntityColor { get; }
-		public ColorMethod ColorMethod => EntityColor.ColorMethod;
-		public short ColorIndex => EntityColor.ColorIndex;
 		public static Color FromColorIndex(ColorMethod method, short index) => new Color(new EntityColor(method, index));
 		public static Color FromRgb(byte red, byte green, byte blue) => new Color(new EntityColor(red, green, blue));
-		public static Color FromEntityColor(EntityColor color) => new Color(color);
 	}
 
 	public struct Transparency { }

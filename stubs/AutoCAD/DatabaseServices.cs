@@ -39,9 +39,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		internal DBObject Target { get; }
 		public static ObjectId Null => new ObjectId();
 		public bool IsNull => Target == null;
-		public bool IsErased => Target != null && Target.IsErased;
 		public long Handle => Target == null ? 0 : Target.HandleValue;
-		public Database Database => Target?.Database;
 		public static bool operator ==(ObjectId a, ObjectId b) => ReferenceEquals(a.Target, b.Target);
 		public static bool operator !=(ObjectId a, ObjectId b) => !ReferenceEquals(a.Target, b.Target);
 		public override bool Equals(object obj) => obj is ObjectId id && id == this;
@@ -114,7 +112,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		public Guid ClassID => GetType().GUID;
 
 		internal void AssignHandle() { if (HandleValue == 0) HandleValue = System.Threading.Interlocked.Increment(ref lastHandle); }
-		public void Dispose() { }
 	}
 
 	public abstract class SymbolTableRecord : DBObject
@@ -199,9 +196,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
 	public class MaterialColor
 	{
-		public MaterialColor(MaterialMethod method, double factor, EntityColor color) { Method = method; Factor = factor; Color = color; }
-		public MaterialMethod Method { get; }
-		public double Factor { get; }
+		public MaterialColor(MaterialMethod method, double factor, EntityColor color) { Color = color; }
 		public EntityColor Color { get; }
 	}
 
@@ -240,12 +235,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		internal BlockTableRecord OwnerRecord;
 		public bool Visible { get; set; } = true;
 		public ObjectId LayerId { get; set; }
-		public string Layer => (LayerId.Target as LayerTableRecord)?.Name ?? "0";
 		public ObjectId MaterialId { get; set; }
 		public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByLayer, 256);
 		public EntityColor EntityColor => Color.EntityColor;
 		public Mapper MaterialMapper { get; set; }
-		public ObjectId BlockId => OwnerRecord?.ObjectId ?? ObjectId.Null;
 
 		/// <summary>Extents in the owner's coordinates; throws for an entity with none.</summary>
 		public virtual Extents3d GeometricExtents => Extents3d.Of(GetPoints()) ?? throw new Exception("eInvalidExtents");
@@ -280,7 +273,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 			vertices = new[] { p0, p1, p2, p3 };
 		}
 
-		public Point3d GetVertexAt(short index) => vertices[index];
 		protected internal override IEnumerable<Point3d> GetPoints() => vertices;
 		public override void TransformBy(Matrix3d transform) { vertices = vertices.Select(p => p.TransformBy(transform)).ToArray(); }
 
@@ -360,7 +352,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		public ObjectId BlockTableRecord { get; }
 		public bool IsDynamicBlock => false;
 		public ObjectId DynamicBlockTableRecord => BlockTableRecord;
-		public string Name => ((BlockTableRecord)BlockTableRecord.Target).Name;
 
 		/// <summary>Block space to owner space: move the block's base point to the insertion point, scaled and rotated.</summary>
 		public Matrix3d BlockTransform =>
@@ -402,10 +393,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 			return id.Target;
 		}
 
-		public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode);
-		public void AddNewlyCreatedDBObject(DBObject obj, bool add) { }
 		public void Commit() { }
-		public void Abort() { }
 		public void Dispose() { }
 	}
 
@@ -418,7 +406,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 	}
 
 	/// <summary>A drawing: block and layer tables with model space and layer "0", the material dictionary with ByLayer, ByBlock and Global.</summary>
-	public class Database : IDisposable
+	public class Database
 	{
 		private readonly BlockTable blockTable;
 		private readonly LayerTable layerTable;
@@ -489,7 +477,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		public LayerTable Layers => layerTable;
 		public IEnumerable<Material> Materials => materialDictionary.Items.Cast<Material>().Where(m => !m.IsErased);
 		public Material FindMaterial(string name) => Materials.FirstOrDefault(m => string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase));
-		public void Dispose() { }
 	}
 
 	public static class HostApplicationServices

@@ -166,7 +166,7 @@ namespace AutoCADStandIn
 				Console.WriteLine("Current layer " + layerName);
 				return;
 			}
-			LayerTableRecord layer = (LayerTableRecord)new Transaction().GetObject(db.Layers[layerName], OpenMode.ForWrite);
+			LayerTableRecord layer = db.Layers.Find(layerName) ?? throw new ArgumentException("no layer " + layerName);
 			switch (option)
 			{
 				case "SET": db.Clayer = layer.ObjectId; Console.WriteLine("Current layer " + layer.Name); return;

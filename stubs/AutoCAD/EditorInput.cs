@@ -47,7 +47,6 @@ namespace Autodesk.AutoCAD.EditorInput
 		protected PromptOptions(string message) { Message = message; }
 		public string Message { get; set; }
 		public KeywordCollection Keywords { get; } = new KeywordCollection();
-		public bool AllowNone { get; set; }
 	}
 
 	public class PromptKeywordOptions : PromptOptions
@@ -95,7 +94,6 @@ namespace Autodesk.AutoCAD.EditorInput
 				if (input == "")
 				{
 					if (options.Keywords.Default != null) return new PromptResult(PromptStatus.OK, options.Keywords.Default);
-					if (options.AllowNone) return new PromptResult(PromptStatus.None, "");
 					continue;
 				}
 				string keyword = options.Keywords.Match(input);
@@ -114,7 +112,6 @@ namespace Autodesk.AutoCAD.EditorInput
 				if (input == "")
 				{
 					if (options.UseDefaultValue) return new PromptIntegerResult(PromptStatus.OK, "", options.DefaultValue);
-					if (options.AllowNone) return new PromptIntegerResult(PromptStatus.None, "", 0);
 					continue;
 				}
 				string keyword = options.Keywords.Match(input);
@@ -139,7 +136,6 @@ namespace Autodesk.AutoCAD.EditorInput
 				if (input == "")
 				{
 					if (options.UseDefaultValue) return new PromptDoubleResult(PromptStatus.OK, "", options.DefaultValue);
-					if (options.AllowNone) return new PromptDoubleResult(PromptStatus.None, "", 0);
 					continue;
 				}
 				string keyword = options.Keywords.Match(input);

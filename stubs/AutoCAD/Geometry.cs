@@ -32,7 +32,6 @@ namespace Autodesk.AutoCAD.Geometry
 		public Vector3d TransformBy(Matrix3d m) => new Vector3d(m[0, 0] * X + m[0, 1] * Y + m[0, 2] * Z, m[1, 0] * X + m[1, 1] * Y + m[1, 2] * Z, m[2, 0] * X + m[2, 1] * Y + m[2, 2] * Z);
 		public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
 		public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-		public static Vector3d XAxis => new Vector3d(1, 0, 0);
 		public static Vector3d YAxis => new Vector3d(0, 1, 0);
 		public static Vector3d ZAxis => new Vector3d(0, 0, 1);
 	}
@@ -46,8 +45,6 @@ namespace Autodesk.AutoCAD.Geometry
 		public static Point3d Origin => new Point3d(0, 0, 0);
 		public Point3d TransformBy(Matrix3d m) => new Point3d(m[0, 0] * X + m[0, 1] * Y + m[0, 2] * Z + m[0, 3], m[1, 0] * X + m[1, 1] * Y + m[1, 2] * Z + m[1, 3], m[2, 0] * X + m[2, 1] * Y + m[2, 2] * Z + m[2, 3]);
 		public Vector3d GetAsVector() => new Vector3d(X, Y, Z);
-		public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
-		public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
 		public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
 		public override string ToString() => string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0},{1},{2})", X, Y, Z);
 	}
@@ -102,17 +99,6 @@ namespace Autodesk.AutoCAD.Geometry
 			return Displacement(center.GetAsVector()) * r * Displacement(center.GetAsVector().MultiplyBy(-1));
 		}
 
-		/// <summary>Maps world coordinates to the given coordinate system's (origin and axes in world).</summary>
-		public static Matrix3d AlignCoordinateSystem(Point3d fromOrigin, Vector3d fromX, Vector3d fromY, Vector3d fromZ, Point3d toOrigin, Vector3d toX, Vector3d toY, Vector3d toZ)
-		{
-			Matrix3d from = FromAxes(fromOrigin, fromX, fromY, fromZ);
-			Matrix3d to = FromAxes(toOrigin, toX, toY, toZ);
-			return to * from.Inverse();
-		}
-
-		private static Matrix3d FromAxes(Point3d o, Vector3d x, Vector3d y, Vector3d z) =>
-			new Matrix3d(new double[] { x.X, y.X, z.X, o.X, x.Y, y.Y, z.Y, o.Y, x.Z, y.Z, z.Z, o.Z, 0, 0, 0, 1 });
-
 		public CoordinateSystem3d CoordinateSystem3d =>
 			new CoordinateSystem3d(new Point3d(this[0, 3], this[1, 3], this[2, 3]), new Vector3d(this[0, 0], this[1, 0], this[2, 0]), new Vector3d(this[0, 1], this[1, 1], this[2, 1]));
 
@@ -128,9 +114,6 @@ namespace Autodesk.AutoCAD.Geometry
 				}
 			return new Matrix3d(r);
 		}
-
-		public Matrix3d PostMultiplyBy(Matrix3d m) => this * m;
-		public Matrix3d PreMultiplyBy(Matrix3d m) => m * this;
 
 		/// <summary>General inverse by Gauss-Jordan elimination with partial pivoting.</summary>
 		public Matrix3d Inverse()

@@ -43,8 +43,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
 
 	public class Mapper
 	{
-		public Mapper() { }
-		public Mapper(Projection projection, AutoTransform autoTransform, Matrix3d transform) { Projection = projection; AutoTransform = autoTransform; Transform = transform; }
 		public Projection Projection { get; set; }
 		public AutoTransform AutoTransform { get; set; }
 		public Matrix3d Transform { get; set; } = Matrix3d.Identity;

@@ -75,9 +75,8 @@ namespace LiveSyncNET
 	{
 		public enum Type { Generic, DEFAULT, CLEAR, WATER }
 
-		internal LiveSyncSurface(string name) { Name = name; MaterialName = name; }
+		internal LiveSyncSurface(string name) { MaterialName = name; }
 
-		public string Name { get; }
 		public string MaterialName { get; private set; }
 		public int Color { get; private set; } = 0xAAAAAA;
 		public Type SurfaceType { get; private set; } = Type.Generic;
