@@ -227,7 +227,6 @@ namespace LiveSyncNET
 	/// <summary>A viewer or plug-in version: major.minor[.build[.revision]]; the empty version (0.0) is none.</summary>
 	public class LorderoVersion
 	{
-		private static LorderoVersion started;
 		private readonly int[] parts;
 
 		public LorderoVersion() : this(0, 0) { }
@@ -241,8 +240,9 @@ namespace LiveSyncNET
 			return new LorderoVersion(p[0], p[1], p[2], p[3]);
 		}
 
-		/// <summary>The running viewer: LIVESYNC_VIEWER_VERSION, or one started by StartLorderoVersion; unset is none.</summary>
-		public static LorderoVersion GetLorderoRunningVersion() => started ?? FromString(Environment.GetEnvironmentVariable("LIVESYNC_VIEWER_VERSION"));
+		/// <summary>The running viewer: LIVESYNC_VIEWER_RUNNING (0: none; set by StartLorderoVersion), else the installed one.</summary>
+		public static LorderoVersion GetLorderoRunningVersion() =>
+			FromString(Environment.GetEnvironmentVariable("LIVESYNC_VIEWER_RUNNING") ?? Environment.GetEnvironmentVariable("LIVESYNC_VIEWER_VERSION"));
 
 		/// <summary>The newest installed viewer: LIVESYNC_VIEWER_VERSION; unset is none.</summary>
 		public static LorderoVersion GetNewestLorderoInstalled() => FromString(Environment.GetEnvironmentVariable("LIVESYNC_VIEWER_VERSION"));
@@ -250,7 +250,7 @@ namespace LiveSyncNET
 		public static bool StartLorderoVersion(LorderoVersion version, string arguments, int timeoutMs)
 		{
 			LiveSync.Report("viewer {0} started", version);
-			started = version;
+			Environment.SetEnvironmentVariable("LIVESYNC_VIEWER_RUNNING", version.ToString());
 			return true;
 		}
 

@@ -41,6 +41,7 @@ namespace LiveSyncForAutoCAD.Tests
 		{
 			Registry.CurrentUser.DeleteSubKeyTree(OptionsGlobal.REG_KEY_NAME, false);
 			Environment.SetEnvironmentVariable("LIVESYNC_VIEWER_VERSION", viewerVersion);
+			Environment.SetEnvironmentVariable("LIVESYNC_VIEWER_RUNNING", null);
 			Environment.SetEnvironmentVariable("LIVESYNC_PLUGIN_LATEST", null);
 		}
 

@@ -62,6 +62,12 @@ namespace LiveSyncForAutoCAD.Tests
 			string noViewer = Session.Run("plan.dwg", "LIVESYNC", "Start", "No");
 			Assert.Contains("[window] Lordero LiveSync - Newer Lordero version required: You need to have Lordero 8.5 or newer", noViewer);
 			Assert.DoesNotContain("[viewer]", noViewer);
+
+			Session.Clean();
+			Environment.SetEnvironmentVariable("LIVESYNC_VIEWER_RUNNING", "0");
+			string notRunning = Session.Run("plan.dwg", "LIVESYNC", "Start", "Yes");
+			Assert.Contains("[window] Lordero LiveSync - Lordero is not running: Lordero 8.5 or newer is not running. Would you like to start Lordero now?", notRunning);
+			Assert.InRange(notRunning.IndexOf("[viewer] viewer 8.5 started"), 0, notRunning.IndexOf("[viewer] sync:"));
 		}
 
 		[Fact]
