@@ -65,7 +65,7 @@ namespace LiveSyncForAutoCAD.Tests
 
 			Session.Clean();
 			Environment.SetEnvironmentVariable("LIVESYNC_VIEWER_RUNNING", "0");
-			string notRunning = Session.Run("plan.dwg", "LIVESYNC", "Start", "Yes");
+			string notRunning = Session.Run("plan.dwg", "LIVESYNC", "Start", "Yes", "DELAY 500");
 			Assert.Contains("[window] Lordero LiveSync - Lordero is not running: Lordero 8.5 or newer is not running. Would you like to start Lordero now?", notRunning);
 			Assert.InRange(notRunning.IndexOf("[viewer] viewer 8.5 started"), 0, notRunning.IndexOf("[viewer] sync:"));
 		}
