@@ -420,7 +420,9 @@ namespace LiveSyncForAutoCAD {
 		protected void NormalizeNormals() {
 			int cnt = normals.Count;
 			for(int i = 0; i < cnt; i++) {
-				normals[i] = Vector3.Normalize(normals[i]);
+				// A vertex of no or only degenerate faces keeps its zero normal.
+				if(normals[i] != Vector3.Zero)
+					normals[i] = Vector3.Normalize(normals[i]);
 			}
 		}
 
@@ -712,9 +714,10 @@ namespace LiveSyncForAutoCAD {
 					double zAng = angArray[j].Y;
 					Vector2 tc;
 					// At a pole the longitude is undefined, so U is taken as the average of the
-					// other corners. (min+max)/(4π) equals ((min+max)/2)/(2π).
+					// other corners. (min+max)/(4π) equals ((min+max)/2)/(2π); wrapped corners
+					// are shifted by π each way, so their average is the same less 0.5.
 					if(Math.Abs(zAng) == (0.5 * Math.PI)) {
-						tc.X = (float)((minAng + maxAng) / (2.0 * TWO_PI));
+						tc.X = (float)((minAng + maxAng) / (2.0 * TWO_PI)) - (toWrap ? 0.5f : 0f);
 					} else if(toWrap) {
 						yAng -= Math.PI;
 						if(yAng < 0) yAng += TWO_PI;

@@ -243,6 +243,7 @@ namespace LiveSyncForAutoCAD
         public void CollectByBlockName(ICollection<db.ObjectId> entityModifiedIds, string blockName)//Происходит при сохранении блока,   не удалось сделать так, чтобы определялась команда save
         {
             affectedBlockName = blockName;
+            if (document == null) { return; }//документа нет
 
             db.Database dwg = document.Database;
             dbTransaction = dwg.TransactionManager.StartTransaction();

@@ -24,21 +24,21 @@ namespace LiveSyncForAutoCAD
 
 		/// <summary>
 		/// Inverse of GetFacetResMaxValue, rounded down to a tick of 10. For example, 0.55
-		/// becomes 100 + 5 × 10 = 150.
+		/// becomes 100 + (5.5 - 1) / 0.09 = 150, and 0.01 becomes 0.
 		/// </summary>
 		internal static void SetFacetResMaxValue(TrackBar trackBar, double maxFacetRes)
 		{
 			if (maxFacetRes <= 0.1)
 			{
-				trackBar.Value = (int)(maxFacetRes / 0.01) * 10;
+				trackBar.Value = (int)Math.Round((maxFacetRes / 0.01 - 1.0) / 0.09) / 10 * 10;
 				return;
 			}
 			if (maxFacetRes <= 1.0)
 			{
-				trackBar.Value = 100 + (int)(maxFacetRes / 0.1) * 10;
+				trackBar.Value = 100 + (int)Math.Round((maxFacetRes / 0.1 - 1.0) / 0.09) / 10 * 10;
 				return;
 			}
-			trackBar.Value = 200 + (int)maxFacetRes * 10;
+			trackBar.Value = 200 + (int)Math.Round((maxFacetRes - 1.0) / 0.09) / 10 * 10;
 		}
 
 		private void buttonOK_Click(object sender, EventArgs e)

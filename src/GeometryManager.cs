@@ -65,9 +65,10 @@ namespace LiveSyncForAutoCAD
 		protected Thread asyncThread;
 		/// <summary>
 		/// Tracks whether this object holds dataMutex. Mutex is owned by a thread, so the release
-		/// has to happen on the thread that took it.
+		/// has to happen on the thread that took it, dataMutexOwner.
 		/// </summary>
 		protected bool dataMutexLocked = false;
+		protected Thread dataMutexOwner;
 		protected System.Threading.Mutex dataMutex;
 
 		public GeometryManager(MaterialManager mm)
@@ -121,10 +122,11 @@ namespace LiveSyncForAutoCAD
 			asyncEnabled = false;
 			asyncProcessing = false;
 			// The mutex is released before the join. Otherwise the worker could block on WaitOne
-			// forever and Join would never return.
+			// forever and Join would never return. Another thread, such as the finalizer's, does
+			// not own it and cannot release it.
 			if (dataMutexLocked)
 			{
-				if (dataMutex != null)
+				if (dataMutex != null && dataMutexOwner == Thread.CurrentThread)
 				{
 					dataMutex.ReleaseMutex();
 				}
@@ -174,22 +176,28 @@ namespace LiveSyncForAutoCAD
 			}
 			Database db = document.Database;
 
-			// An open-close transaction is used only for reading. It is disposed at the end but
-			// never committed.
+			// An open-close transaction is used only for reading. It is disposed at the end, even
+			// when loading throws, but never committed.
 			dbTransaction = db.TransactionManager.StartOpenCloseTransaction();
-			BlockTable blockTable = dbTransaction.GetObject(db.BlockTableId, OpenMode.ForRead) as BlockTable;
-			BlockTableRecord modelSpace = dbTransaction.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForRead) as BlockTableRecord;
-			foreach (ObjectId dbObjectId in modelSpace)
+			try
 			{
-				// A null filter loads all of model space. A non-null filter loads only the listed
-				// ids. Each listed id is checked with Contains, so a HashSet keeps this linear.
-				if (filterIds == null || filterIds.Contains(dbObjectId))
+				BlockTable blockTable = dbTransaction.GetObject(db.BlockTableId, OpenMode.ForRead) as BlockTable;
+				BlockTableRecord modelSpace = dbTransaction.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForRead) as BlockTableRecord;
+				foreach (ObjectId dbObjectId in modelSpace)
 				{
-					DBObject dbObject = dbTransaction.GetObject(dbObjectId, OpenMode.ForRead);
-					LoadObject(dbObject);
+					// A null filter loads all of model space. A non-null filter loads only the listed
+					// ids. Each listed id is checked with Contains, so a HashSet keeps this linear.
+					if (filterIds == null || filterIds.Contains(dbObjectId))
+					{
+						DBObject dbObject = dbTransaction.GetObject(dbObjectId, OpenMode.ForRead);
+						LoadObject(dbObject);
+					}
 				}
 			}
-			dbTransaction.Dispose();
+			finally
+			{
+				dbTransaction.Dispose();
+			}
 		}
 
 		public void RemoveEntities(ICollection<ObjectId> removedIds)
@@ -331,6 +339,7 @@ namespace LiveSyncForAutoCAD
 					Thread.Sleep(100);
 				}
 				dataMutexLocked = dataMutex.WaitOne(dwLockTimeMs);
+				dataMutexOwner = Thread.CurrentThread;
 			}
 			return dataMutexLocked;
 		}
@@ -461,9 +470,12 @@ namespace LiveSyncForAutoCAD
 						Interlocked.Add(ref numberOfIndices, (int)geometry.GetNumberOfIndices());
 
 						// Takes the highest UV set count across this material's geometries.
-						if (geometry.numberOfUVSets > numberOfUVSets)
+						lock (lorderoGeometries)
 						{
-							numberOfUVSets = (int)geometry.numberOfUVSets;
+							if (geometry.numberOfUVSets > numberOfUVSets)
+							{
+								numberOfUVSets = (int)geometry.numberOfUVSets;
+							}
 						}
 					});
 
@@ -1077,8 +1089,8 @@ namespace LiveSyncForAutoCAD
 					// face "3, 7, 2, 9" becomes points [p7, p2, p9] with the list "3, 0, 1, 2".
 					int[] pointIndices = new int[faceVertexCount + 1];
 					Point3d[] facePoints = new Point3d[faceVertexCount];
-					Vector3d[] faceNormals = (normals != null) ? (new Vector3d[faceVertexCount]) : null;
-					Point3d[] vertexCoords = (coords != null) ? (new Point3d[faceVertexCount]) : null;
+					Vector3d[] faceNormals = (normals != null && normals.Length == points.Count) ? (new Vector3d[faceVertexCount]) : null;
+					Point3d[] vertexCoords = (coords != null && coords.Length == points.Count) ? (new Point3d[faceVertexCount]) : null;
 					pointIndices[0] = faceVertexCount;
 					for (int vertexIndex = 0; vertexIndex < faceVertexCount; vertexIndex++)
 					{

@@ -339,15 +339,15 @@ public class LiveDocument
             geometryManager.ResetScene();
             geometryManager.LoadEntities();
 
-            // enable overruling
-            if (liveOverrule != null)
-                liveOverrule.IsEnabled = true;
-
             geometryManager.CommitTransaction();
         }
         catch (System.Exception)
         {
         }
+
+        // enable overruling
+        if (liveOverrule != null)
+            liveOverrule.IsEnabled = true;
     }
 
     protected void StepMeter(string label = "")
@@ -374,10 +374,15 @@ public class LiveDocument
         StepMeter();
 
         // The export uses its own temporary document, which replaces whatever liveDocument held
-        // before.
+        // before and is deleted once the file is saved.
         liveDocument = LiveSync.CreateDocument("TemporaryColladaDocument", 5000);
         if (liveDocument == null)
+        {
+            progressMeter.Stop();
+            progressMeter = null;
+            Cursor.Current = Cursors.Default;
             return false;
+        }
         LoadScaleFactor(doc);
         StepMeter();
 
@@ -407,6 +412,7 @@ public class LiveDocument
         colladaSettings.ProgressEvent += (LiveSyncColladaState state, float progress) => StepMeter();
 
         liveDocument.SaveAsCollada(colladaSettings);
+        LiveSync.DeleteDocument(ref liveDocument);
 
         if (progressMeter != null)
         {

@@ -357,7 +357,7 @@ namespace LiveSyncForAutoCAD
 
         public override bool PopModelTransform()
         {
-            // Each pop must match an earlier matrix push. The identity pushed in the constructor
+            // Each pop must match an earlier push. The identity pushed in the constructor
             // sits at the bottom, so an equal number of pushes and pops leaves the stack at
             // identity.
             transformStack.Pop();
@@ -370,10 +370,12 @@ namespace LiveSyncForAutoCAD
         }
 
         /// <summary>
-        /// This overload pushes nothing, so it does not change ModelToWorldTransform.
+        /// This overload pushes the current transform again, for the matching PopModelTransform,
+        /// so it does not change ModelToWorldTransform.
         /// </summary>
         public override bool PushModelTransform(Vector3d normal)
         {
+            transformStack.Push(transformStack.Peek());
             return true;
         }
 
@@ -387,31 +389,37 @@ namespace LiveSyncForAutoCAD
         }
 
         /// <summary>
-        /// The orientation, position and scale pushes leave the stack alone and report identity, so
-        /// geometry under them keeps the current model transform only.
+        /// The orientation, position and scale pushes push the current transform again, for the
+        /// matching PopModelTransform, and report identity, so geometry under them keeps the
+        /// current model transform only.
         /// </summary>
         public override Matrix3d PushOrientationTransform(Autodesk.AutoCAD.GraphicsInterface.OrientationBehavior behavior)
         {
+            transformStack.Push(transformStack.Peek());
             return Matrix3d.Identity;
         }
 
         public override Matrix3d PushPositionTransform(Autodesk.AutoCAD.GraphicsInterface.PositionBehavior behavior, Point3d offset)
         {
+            transformStack.Push(transformStack.Peek());
             return Matrix3d.Identity;
         }
 
         public override Matrix3d PushPositionTransform(Autodesk.AutoCAD.GraphicsInterface.PositionBehavior behavior, Point2d offset)
         {
+            transformStack.Push(transformStack.Peek());
             return Matrix3d.Identity;
         }
 
         public override Matrix3d PushScaleTransform(Autodesk.AutoCAD.GraphicsInterface.ScaleBehavior behavior, Point3d extents)
         {
+            transformStack.Push(transformStack.Peek());
             return Matrix3d.Identity;
         }
 
         public override Matrix3d PushScaleTransform(Autodesk.AutoCAD.GraphicsInterface.ScaleBehavior behavior, Point2d extents)
         {
+            transformStack.Push(transformStack.Peek());
             return Matrix3d.Identity;
         }
 
@@ -890,7 +898,7 @@ namespace LiveSyncForAutoCAD
 
         public override bool PopModelTransform()
         {
-            // Each pop must match an earlier matrix push, so that the identity pushed in the
+            // Each pop must match an earlier push, so that the identity pushed in the
             // constructor stays at the bottom.
             transformStack.Pop();
             return true;
@@ -903,6 +911,7 @@ namespace LiveSyncForAutoCAD
 
         public override bool PushModelTransform(Vector3d normal)
         {
+            transformStack.Push(transformStack.Peek());
             return true;
         }
 
@@ -916,27 +925,31 @@ namespace LiveSyncForAutoCAD
 
         public override Matrix3d PushOrientationTransform(Autodesk.AutoCAD.GraphicsInterface.OrientationBehavior behavior)
         {
+            transformStack.Push(transformStack.Peek());
             return Matrix3d.Identity;
         }
 
         public override Matrix3d PushPositionTransform(Autodesk.AutoCAD.GraphicsInterface.PositionBehavior behavior, Point3d offset)
         {
+            transformStack.Push(transformStack.Peek());
             return Matrix3d.Identity;
         }
 
         public override Matrix3d PushPositionTransform(Autodesk.AutoCAD.GraphicsInterface.PositionBehavior behavior, Point2d offset)
         {
-
+            transformStack.Push(transformStack.Peek());
             return Matrix3d.Identity;
         }
 
         public override Matrix3d PushScaleTransform(Autodesk.AutoCAD.GraphicsInterface.ScaleBehavior behavior, Point3d extents)
         {
+            transformStack.Push(transformStack.Peek());
             return Matrix3d.Identity;
         }
 
         public override Matrix3d PushScaleTransform(Autodesk.AutoCAD.GraphicsInterface.ScaleBehavior behavior, Point2d extents)
         {
+            transformStack.Push(transformStack.Peek());
             return Matrix3d.Identity;
         }
 

@@ -13,7 +13,7 @@ namespace LiveSyncForAutoCAD
     {
         // Hash
         [DllImport("shlwapi.dll", SetLastError = true)]
-        private static extern long HashData(IntPtr pbData,uint cbData,IntPtr pbHash,uint cbHash);
+        private static extern int HashData(IntPtr pbData,uint cbData,IntPtr pbHash,uint cbHash);
  
         /// <summary>
         /// Hashes the UTF-16 bytes of the string into 8 bytes with HashData. Returns 0 on any

@@ -69,7 +69,7 @@ public class LorderoGeometry
         if (liveGeometry == null)
         {
             liveGeometry = new LiveSyncGeometry();
-            liveGeometry.Load(vertices, normals, uvs, indices, 1);
+            liveGeometry.Load(vertices, normals, uvs, indices, numberOfUVSets);
         }
 
         return liveGeometry;

@@ -198,6 +198,7 @@ namespace LiveSyncForAutoCAD
 
             Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle -= new EventHandler(this.OnIdle);
             Autodesk.AutoCAD.ApplicationServices.Core.Application.QuitWillStart -= new EventHandler(this.OnQuitWillStart);
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.SystemVariableChanged -= new SystemVariableChangedEventHandler(this.OnSystemVariableChanged);
 
             DocumentCollection dm = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager;
             dm.DocumentActivated -= new DocumentCollectionEventHandler(this.OnDocumentActivated);

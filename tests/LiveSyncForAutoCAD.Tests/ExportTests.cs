@@ -51,6 +51,7 @@ namespace LiveSyncForAutoCAD.Tests
 			XDocument all = Load(Path.Combine(folder, "all.dae"));
 			XDocument none = Load(Path.Combine(folder, "plan.dae"));
 			Assert.Contains("Collada file has been saved: " + Path.Combine(folder, "all.dae"), output);
+			Assert.Equal(2, Session.Count(output, "[viewer] document deleted: TemporaryColladaDocument"));
 			// Two faces of colour material "0" (2 + 1 triangles) and the block's face in Brick, all double-sided.
 			Assert.Equal(new[] { "0", "Brick" }, all.Descendants(C + "material").Select(m => (string)m.Attribute("name")).OrderBy(n => n));
 			Assert.Equal(8, Count(all, "triangles", "count"));
@@ -100,7 +101,7 @@ namespace LiveSyncForAutoCAD.Tests
 		public void TheFacetLimitTrackBarCoversThreeDecades()
 		{
 			TrackBar bar = new TrackBar { Maximum = 300 };
-			foreach (var (value, limit) in new[] { (10, 0.019), (150, 0.55), (200, 1.0), (300, 10.0) })
+			foreach (var (value, limit) in new[] { (0, 0.01), (10, 0.019), (150, 0.55), (200, 1.0), (300, 10.0) })
 			{
 				bar.Value = value;
 				Assert.Equal(limit, DialogOptionsLiveEx.GetFacetResMaxValue(bar), 6);

@@ -1,6 +1,9 @@
+using System;
 using System.Linq;
 using System.Numerics;
+using System.Threading;
 using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.GraphicsInterface;
 using Xunit;
 
 namespace LiveSyncForAutoCAD.Tests
@@ -69,6 +72,42 @@ namespace LiveSyncForAutoCAD.Tests
 			Assert.False(CADBaseGeometry.Matrix4x4IsMirrored(m));
 			Matrix3d mirror = new Matrix3d(new double[] { -1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
 			Assert.True(CADBaseGeometry.Matrix4x4IsMirrored(CADBaseGeometry.TransformToMatrix4x4(mirror)));
+		}
+
+		[Fact]
+		public void EveryTransformPushIsUndoneByOnePop()
+		{
+			Matrix3d move = Matrix3d.Displacement(new Vector3d(1, 2, 3));
+			foreach (Geometry geometry in new[] { new LiveWorldDraw(1).RawGeometry, new LiveViewportDraw(1).RawGeometry })
+			{
+				geometry.PushModelTransform(move);
+				geometry.PushModelTransform(Vector3d.ZAxis);
+				geometry.PushOrientationTransform(OrientationBehavior.Fixed);
+				geometry.PushPositionTransform(PositionBehavior.Fixed, Point3d.Origin);
+				geometry.PushPositionTransform(PositionBehavior.Fixed, new Point2d(0, 0));
+				geometry.PushScaleTransform(ScaleBehavior.Fixed, Point3d.Origin);
+				geometry.PushScaleTransform(ScaleBehavior.Fixed, new Point2d(0, 0));
+				for (int pop = 0; pop < 6; pop++)
+					geometry.PopModelTransform();
+				Assert.Equal(move, geometry.ModelToWorldTransform);
+				geometry.PopModelTransform();
+				Assert.Equal(Matrix3d.Identity, geometry.ModelToWorldTransform);
+			}
+		}
+
+		[Fact]
+		public void AnotherThreadClearsTheManagerWithoutReleasingTheEditLock()
+		{
+			GeometryManager manager = new GeometryManager(new MaterialManager());
+			manager.Init(null, null);
+			Assert.True(manager.StartTransaction());
+			// Nothing to merge: the lock is kept, as the finalizer may then find it.
+			manager.CommitTransaction();
+			Exception error = null;
+			Thread finalizer = new Thread(() => { try { manager.Clear(); } catch (Exception e) { error = e; } });
+			finalizer.Start();
+			finalizer.Join();
+			Assert.Null(error);
 		}
 	}
 }
