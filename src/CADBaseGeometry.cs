@@ -162,9 +162,9 @@ namespace LiveSyncForAutoCAD {
 		}
 
 		public virtual void SetWinding(OrientationType winding) {
-			// kOrientationNone leaves the previous winding in place. The initial -1 means no
+			// NotOriented leaves the previous winding in place. The initial -1 means no
 			// winding was ever set.
-			if(winding == OrientationType.kOrientationNone) return;
+			if(winding == OrientationType.NotOriented) return;
 			faceWinding = winding;
 		}
 
@@ -482,16 +482,16 @@ namespace LiveSyncForAutoCAD {
 		protected Projection GetMapperProjection(List<LorderoMapper> hierarchy, int level = 0) {
 			// Walks the list from the first entry and skips null or unset mappers. If nothing is
 			// set, box mapping is used.
-			if(level >= hierarchy.Count) return Projection.kCubic;
-			if(hierarchy[level] == null || hierarchy[level].Projection == Projection.kProjectionNone)
+			if(level >= hierarchy.Count) return Projection.Box;
+			if(hierarchy[level] == null || hierarchy[level].Projection == Projection.InheritProjection)
 				return GetMapperProjection(hierarchy, level + 1);
 			return hierarchy[level].Projection;
 		}
 
 		protected AutoTransform GetMapperAutoTransform(List<LorderoMapper> hierarchy, int level = 0) {
-			// Same fallback walk as above. If nothing is set, the result is kFixed.
-			if(level >= hierarchy.Count) return AutoTransform.kFixed;
-			if(hierarchy[level] == null || hierarchy[level].AutoTransform == AutoTransform.kNoAutoTransform)
+			// Same fallback walk as above. If nothing is set, the result is None.
+			if(level >= hierarchy.Count) return AutoTransform.None;
+			if(hierarchy[level] == null || hierarchy[level].AutoTransform == AutoTransform.InheritAutoTransform)
 				return GetMapperAutoTransform(hierarchy, level + 1);
 			return hierarchy[level].AutoTransform;
 		}
@@ -528,15 +528,15 @@ namespace LiveSyncForAutoCAD {
 			List<LorderoMapper> mapperHierarchy = new List<LorderoMapper> { transformMapper, materialMapper };
 			AutoTransform autoTransform = GetMapperAutoTransform(mapperHierarchy);
 			// In world-space mode the mapping frame also follows the object's world transform.
-			if((autoTransform & AutoTransform.kWorldSpace) == AutoTransform.kWorldSpace) {
+			if((autoTransform & AutoTransform.Model) == AutoTransform.Model) {
 				parentTransform *= worldTransform;
 			}
 
 			switch(GetMapperProjection(mapperHierarchy)) {
-				case Projection.kPlanar: GenerateUVsPlanar(parentTransform, uvTransform); break;
-				case Projection.kCubic: GenerateUVsCubic(parentTransform, uvTransform); break;
-				case Projection.kCylindrical: GenerateUVsCylindrical(parentTransform, uvTransform); break;
-				case Projection.kSpherical: GenerateUVsSpherical(parentTransform, uvTransform); break;
+				case Projection.Planar: GenerateUVsPlanar(parentTransform, uvTransform); break;
+				case Projection.Box: GenerateUVsCubic(parentTransform, uvTransform); break;
+				case Projection.Cylinder: GenerateUVsCylindrical(parentTransform, uvTransform); break;
+				case Projection.Sphere: GenerateUVsSpherical(parentTransform, uvTransform); break;
 				default: GenerateUVsEmpty(); break;
 			}
 		}

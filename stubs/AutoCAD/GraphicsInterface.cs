@@ -22,14 +22,14 @@ namespace Autodesk.AutoCAD.GraphicsInterface
 	public enum ImageOrg { Bitonal, Palette, Gray, Rgba, Bgra }
 	public enum ImageSource { FromDwg, FromOleObject, FromRender }
 	public enum MapChannel { AllChannels = 0 }
-	public enum OrientationType { kOrientationNone = 0, NotOriented = 0, Clockwise = 1, CounterClockwise = 2 }
+	public enum OrientationType { NotOriented = 0, Clockwise = 1, CounterClockwise = 2 }
 
-	/// <summary>Texture projection; the k names are the C++ ones.</summary>
-	public enum Projection { InheritProjection = 0, kProjectionNone = 0, Planar = 1, kPlanar = 1, Box = 2, kCubic = 2, Cylinder = 3, kCylindrical = 3, Sphere = 4, kSpherical = 4 }
+	/// <summary>Texture projection.</summary>
+	public enum Projection { InheritProjection = 0, Planar = 1, Box = 2, Cylinder = 3, Sphere = 4 }
 
-	/// <summary>How a mapping follows its object; the k names are the C++ ones.</summary>
+	/// <summary>How a mapping follows its object.</summary>
 	[Flags]
-	public enum AutoTransform { InheritAutoTransform = 0, kNoAutoTransform = 0, None = 1, kFixed = 1, Object = 2, kObjectSpace = 2, Model = 4, kWorldSpace = 4 }
+	public enum AutoTransform { InheritAutoTransform = 0, None = 1, Object = 2, Model = 4 }
 
 	public class Fill { }
 	public class ClipBoundary { }
