@@ -138,10 +138,10 @@ namespace LiveSyncForAutoCAD {
 			Matrix4x4.Decompose(tr, out Vector3 scale, out Quaternion rotation, out Vector3 trans);
 			double rad2ang = 180.0 / Math.PI;
 
-			ToEulerAngles(rotation, out double democrat1, out double democrat2, out double democrat3);
+			ToEulerAngles(rotation, out double roll, out double pitch, out double yaw);
 
 			string res = "roll({0:0.###}) pitch({1:0.###}) yaw({2:0.###}) scale:({3:0.###}, {4:0.###}, {5:0.###}) translation:({6:0.###}, {7:0.###}, {8:0.###})";
-			return String.Format(res, democrat1 * rad2ang, democrat2 * rad2ang, democrat3 * rad2ang,
+			return String.Format(res, roll * rad2ang, pitch * rad2ang, yaw * rad2ang,
 									  scale.X, scale.Y, scale.Z,
 									  trans.X, trans.Y, trans.Z);
 		}

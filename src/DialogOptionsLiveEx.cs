@@ -67,35 +67,35 @@ namespace LiveSyncForAutoCAD
 		/// </summary>
 		internal static double GetFacetResMaxValue(TrackBar trackBar)
 		{
-			double num = trackBar.Value;
-			double num2 = (num % 100.0) / 100.0;
-			double num3;
+			double value = trackBar.Value;
+			double fraction = (value % 100.0) / 100.0;
+			double facetRes;
 			// 300 is handled separately because 300 % 100 is 0 and would otherwise yield 1.0
 			// instead of 10.
-			if (num == 300.0)
+			if (value == 300.0)
 			{
-				num3 = 10.0;
+				facetRes = 10.0;
 			}
 			else
 			{
-				if (num >= 200.0)
+				if (value >= 200.0)
 				{
-					num3 = 1.0;
+					facetRes = 1.0;
 				}
 				else
 				{
-					if (num >= 100.0)
+					if (value >= 100.0)
 					{
-						num3 = 0.1;
+						facetRes = 0.1;
 					}
 					else
 					{
-						num3 = 0.01;
+						facetRes = 0.01;
 					}
 				}
-				num3 *= 1.0 + 9.0 * num2;
+				facetRes *= 1.0 + 9.0 * fraction;
 			}
-			return num3;
+			return facetRes;
 		}
 
 		protected override void Dispose(bool disposing)

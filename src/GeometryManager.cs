@@ -969,14 +969,14 @@ namespace LiveSyncForAutoCAD
 
 		public bool SelectColor(EntityColor entityColor, out int rgbColor, ref string name, LorderoEntity currentEntity)
 		{
-			string name2 = "";
+			string layerColorName = "";
 			LorderoEntity rootEntity = null;
 			switch (entityColor.ColorMethod)
 			{
 				case ColorMethod.ByLayer:
 					rootEntity = currentEntity.layerName == "0" ? currentEntity.GetRootEntity() : currentEntity;
 					name = rootEntity.layerName;
-					return SelectColor(rootEntity.layerColor, out rgbColor, ref name2, currentEntity);
+					return SelectColor(rootEntity.layerColor, out rgbColor, ref layerColorName, currentEntity);
 				case ColorMethod.ByBlock:
 					// ByBlock defaults to white and is replaced by the parent's colour when there
 					// is one. The call through the parent's colour can recurse up the chain.

@@ -233,11 +233,11 @@ namespace LiveSyncForAutoCAD
 
         public static bool IsWater(string name) 
         {
-            foreach (string testGlass in Regex.Split(name, @"\W+"))
+            foreach (string testWater in Regex.Split(name, @"\W+"))
             {
-                foreach (var glassName in waterNames)
+                foreach (var waterName in waterNames)
                 {
-                    if (String.Compare(glassName, testGlass, true) == 0)
+                    if (String.Compare(waterName, testWater, true) == 0)
                     {
                         return true;
                     }
