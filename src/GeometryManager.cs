@@ -255,22 +255,22 @@ namespace LiveSyncForAutoCAD
 					// Row-major copy of the entity's world transform, M11..M44. Entities without
 					// geometry are skipped, so list indices do not match lorderoEntities order.
 					nodes.Add(new float[16] {
-						(float)entity.worldTransform.M11,
-						(float)entity.worldTransform.M12,
-						(float)entity.worldTransform.M13,
-						(float)entity.worldTransform.M14,
-						(float)entity.worldTransform.M21,
-						(float)entity.worldTransform.M22,
-						(float)entity.worldTransform.M23,
-						(float)entity.worldTransform.M24,
-						(float)entity.worldTransform.M31,
-						(float)entity.worldTransform.M32,
-						(float)entity.worldTransform.M33,
-						(float)entity.worldTransform.M34,
-						(float)entity.worldTransform.M41,
-						(float)entity.worldTransform.M42,
-						(float)entity.worldTransform.M43,
-						(float)entity.worldTransform.M44,
+						entity.worldTransform.M11,
+						entity.worldTransform.M12,
+						entity.worldTransform.M13,
+						entity.worldTransform.M14,
+						entity.worldTransform.M21,
+						entity.worldTransform.M22,
+						entity.worldTransform.M23,
+						entity.worldTransform.M24,
+						entity.worldTransform.M31,
+						entity.worldTransform.M32,
+						entity.worldTransform.M33,
+						entity.worldTransform.M34,
+						entity.worldTransform.M41,
+						entity.worldTransform.M42,
+						entity.worldTransform.M43,
+						entity.worldTransform.M44,
 					});
 				}
 			}
@@ -449,7 +449,7 @@ namespace LiveSyncForAutoCAD
 					LorderoMaterial material = materialManager.GetMaterial(materialID);
 					// GetMaterial can return a different material, for example a fallback.
 					// Geometry is then left for the material that actually owns the id.
-					if (materialID != (ulong)material.materialID)
+					if (materialID != material.materialID)
 						return;
 
 					int numberOfVertices = 0;
@@ -466,15 +466,15 @@ namespace LiveSyncForAutoCAD
 							MergeSubGeometries(geometry, material);
 						}
 
-						Interlocked.Add(ref numberOfVertices, (int)geometry.GetNumberOfVertices());
-						Interlocked.Add(ref numberOfIndices, (int)geometry.GetNumberOfIndices());
+						Interlocked.Add(ref numberOfVertices, geometry.GetNumberOfVertices());
+						Interlocked.Add(ref numberOfIndices, geometry.GetNumberOfIndices());
 
 						// Takes the highest UV set count across this material's geometries.
 						lock (lorderoGeometries)
 						{
 							if (geometry.numberOfUVSets > numberOfUVSets)
 							{
-								numberOfUVSets = (int)geometry.numberOfUVSets;
+								numberOfUVSets = geometry.numberOfUVSets;
 							}
 						}
 					});

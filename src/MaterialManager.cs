@@ -272,7 +272,7 @@ namespace LiveSyncForAutoCAD
 			{
 				if (xRefMaterialDictionary.ContainsKey(materialID))
 				{
-					if (materialLibrary.TryGetValue((ulong)xRefMaterialDictionary[materialID], out lorderoMaterial))
+					if (materialLibrary.TryGetValue(xRefMaterialDictionary[materialID], out lorderoMaterial))
 						return lorderoMaterial;
 				}
 			}
@@ -403,7 +403,7 @@ namespace LiveSyncForAutoCAD
 				// A name lookup that finds nothing returns defaultMaterial, whose ID is
 				// MATERIAL_DEFAULT_UID, so the comparison below means "not found".
 				LorderoMaterial CurLorderoMat = GetMaterial(colorMatName);
-				colorMatID = (ulong)CurLorderoMat.materialID;
+				colorMatID = CurLorderoMat.materialID;
 
 				// Previously set material of the same name
 				if (colorMatID != defaultMaterial.materialID)
