@@ -869,8 +869,8 @@ namespace LiveSyncForAutoCAD
 		/// <summary>
 		/// Resolves the effective material id. Zero or "global" falls back to the entity, then
 		/// ByBlock walks up the parent chain and ByLayer uses the layer. Layer 0 resolves from the
-		/// root entity. A built-in result becomes a colour material or 0. An unknown id is always
-		/// returned as 0.
+		/// root entity. A built-in result becomes a colour material or the default material. An
+		/// unknown id always resolves to the default material.
 		/// </summary>
 		protected ulong SelectMaterial(ulong traitsMaterialID, EntityColor traitsColor)
 		{
@@ -915,7 +915,7 @@ namespace LiveSyncForAutoCAD
 						{
 							// The chain reached the root and was still ByBlock, so no owner
 							// supplies a material.
-							materialID = 0;
+							materialID = MaterialManager.MATERIAL_DEFAULT_UID;
 							break;
 						}
 					}
@@ -940,7 +940,7 @@ namespace LiveSyncForAutoCAD
 
 				if (materialManager.IsGlobal(materialID))
 				{
-					materialID = 0;
+					materialID = MaterialManager.MATERIAL_DEFAULT_UID;
 				}
 			}
 
@@ -957,12 +957,12 @@ namespace LiveSyncForAutoCAD
 				}
 				else
 				{
-					materialID = 0;
+					materialID = MaterialManager.MATERIAL_DEFAULT_UID;
 				}
 			}
 			if (!materialManager.HasMaterial(materialID))
 			{
-				materialID = 0;
+				materialID = MaterialManager.MATERIAL_DEFAULT_UID;
 			}
 			return materialID;
 		}

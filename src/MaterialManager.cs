@@ -251,8 +251,8 @@ namespace LiveSyncForAutoCAD
 
 		public bool IsBuiltIn(ulong materialID)
 		{
-			// ID 0 counts as built in, so the default material is always reported as present.
-			return (IsGlobal(materialID) || IsByLayer(materialID) || IsByBlock(materialID) || IsGeneralChip(materialID) || materialID == 0);
+			// The default material counts as built in, so it is always reported as present.
+			return (IsGlobal(materialID) || IsByLayer(materialID) || IsByBlock(materialID) || IsGeneralChip(materialID) || materialID == MATERIAL_DEFAULT_UID);
 		}
 
 		public ulong GlobalMaterialID()
@@ -288,8 +288,8 @@ namespace LiveSyncForAutoCAD
 			if(xRefMaterialDictionary.ContainsKey(materialID))
 				return xRefMaterialDictionary[materialID];
 			
-			// 0 equals MATERIAL_DEFAULT_UID, so an unknown ID resolves to the default material.
-			return 0;
+			// An unknown ID resolves to the default material.
+			return MATERIAL_DEFAULT_UID;
 		}
 
 		public LorderoMaterial GetMaterial(string materialName)
