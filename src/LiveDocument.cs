@@ -119,9 +119,6 @@ public class LiveDocument
         currentDb.ObjectAppended += new ObjectEventHandler(OnObjectAppended);
         currentDb.ObjectErased += new ObjectErasedEventHandler(OnObjectErased);
         currentDb.ObjectModified += new ObjectEventHandler(OnObjectModified);
-        // Builds the vertical field of view in degrees from the view height and the distance from
-        // camera to target. For example, a height of 10 at a distance of 10 gives 2 * atan(0.5),
-        // about 53.13 degrees.
         liveOverrule = new LiveDisplayOverrule();
 
         materialManager.Init(doc, liveDocument, liveOptions.ColorAsMaterial);
@@ -456,6 +453,9 @@ public class LiveDocument
         double width = actView.FieldWidth;
         double height = actView.FieldHeight;
         double focalDist = cameraDir.Length;
+        // Builds the vertical field of view in degrees from the view height and the distance from
+        // camera to target. For example, a height of 10 at a distance of 10 gives 2 * atan(0.5),
+        // about 53.13 degrees.
         if (isPerspectiveProjection)
             fov = 2.0 * Math.Atan(height / (2.0 * focalDist)) * RAD2DEG;
         else

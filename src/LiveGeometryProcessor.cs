@@ -735,8 +735,8 @@ namespace LiveSyncForAutoCAD
             get
             {
                 // Target and up vector describe a fixed diagonal view. The up vector (-1, -1, 1)
-                // is perpendicular to the view direction (1, 1, 1), since -1 - 1 + 1 * 1... gives
-                // a dot product of -1, and only the returned values are relied on here.
+                // is not perpendicular to the view direction (1, 1, 1), their dot product being
+                // -1; only the returned values are relied on here.
                 return new Point3d(1, 1, 1);
             }
         }
