@@ -7,7 +7,7 @@ using Xunit;
 
 namespace LiveSyncForAutoCAD.Tests
 {
-	/// <summary>Jobs 8 and 9: the COLLADA export from the command line and through its dialogs.</summary>
+	/// <summary>The COLLADA export from the command line and through its dialogs.</summary>
 	public class ExportTests
 	{
 		private static readonly XNamespace C = "http://www.collada.org/2005/11/COLLADASchema";

@@ -3,8 +3,8 @@ using Xunit;
 
 namespace LiveSyncForAutoCAD.Tests
 {
-	/// <summary>Jobs 4, 5 and 7: live updates, pause and resume, camera sync.</summary>
-	public class LiveJobTests
+	/// <summary>Live updates, pause and resume, camera sync.</summary>
+	public class LiveUpdateTests
 	{
 		private static string Live(params string[] lines)
 		{

@@ -4,8 +4,8 @@ using Xunit;
 
 namespace LiveSyncForAutoCAD.Tests
 {
-	/// <summary>Jobs 1, 2, 3, 6 and 13, through the plug-in as the host loads it.</summary>
-	public class SyncJobTests
+	/// <summary>Loading, help, start, stop and the newer-version notice, through the plug-in as the host loads it.</summary>
+	public class SyncTests
 	{
 		private static readonly string[] Scene =
 		{

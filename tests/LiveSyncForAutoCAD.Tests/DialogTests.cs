@@ -3,8 +3,8 @@ using Xunit;
 
 namespace LiveSyncForAutoCAD.Tests
 {
-	/// <summary>Jobs 10 and 11: the settings dialogs (run directly: ShowSettings needs WPF's Keyboard) and About.</summary>
-	public class DialogJobTests
+	/// <summary>The settings dialogs (run directly: ShowSettings needs WPF's Keyboard) and About.</summary>
+	public class DialogTests
 	{
 		private static T Control<T>(Form form, string name) where T : Control => (T)form.Controls.Find(name, true)[0];
 
