@@ -472,7 +472,6 @@ namespace LiveSyncForAutoCAD
 		/// </summary>
 		protected bool ImportMaterial(LorderoMaterial lorderoMaterial, Material cadMaterial)
 		{
-			bool ok = true;
 			if (lorderoMaterial == null || cadMaterial == null)
 				return false;
 
@@ -535,7 +534,7 @@ namespace LiveSyncForAutoCAD
 			{
 
 			}
-			return ok;
+			return true;
 		}
 
 		protected void CreateColorMaterial(ulong colorMaterialID, string name)

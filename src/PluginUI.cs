@@ -315,8 +315,7 @@ namespace LiveSyncForAutoCAD
 
     private void WinToast_ToastEvent(ToastNotificationEvent ev)
     {
-      var switchEvent = ev.type;
-      switch (switchEvent)
+      switch (ev.type)
       {
         default: /* Failed, there is a problem */
           break;
